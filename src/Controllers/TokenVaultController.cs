@@ -149,7 +149,7 @@ namespace backstage.Controllers
                 else
                 {
                     TempData["IsSuccess"] = false;
-                    TempData["msg"] = resPermissions;
+                    TempData["msg"] = resPermissions.m?.ToString();
                     return RedirectToAction("List");
                 }
 

@@ -64,7 +64,7 @@ namespace backstage.Controllers
                 switch (_currentLanguage)
                 {
                     case "en":
-                        msg = "can't be empty.";
+                        msg = " can't be empty.";
                         break;
                     case "zh":
                         msg = "不得空白";
@@ -81,7 +81,7 @@ namespace backstage.Controllers
                 switch (_currentLanguage)
                 {
                     case "en":
-                        msg = "can't be empty.";
+                        msg = " can't be empty.";
                         break;
                     case "zh":
                         msg = "不得空白";

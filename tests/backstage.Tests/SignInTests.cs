@@ -76,7 +76,7 @@ namespace backstage.Tests
             string page = await Page(client, "/User/Login");
             string token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
             page = await Text(await Post(client, "/User/Login", ("__RequestVerificationToken", token), ("username", ""), ("pwd", "x")));
-            Assert.Contains("Usernamecan't be empty.", page);
+            Assert.Contains("Username can't be empty.", page);
         }
 
         [Fact]

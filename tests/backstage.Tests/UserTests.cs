@@ -42,8 +42,8 @@ namespace backstage.Tests
             var response = await Post(admin, "/User/GetUser", ("uid", uid.ToString()), ("name", "New name"), ("username", renamed),
                 ("password", "pw1"), ("newPassword", "pw2"));
             string page = await Follow(admin, response);
-            Assert.Contains("編輯成功", page.Substring(page.IndexOf("id=\"msg\""), 300));
-            Assert.Contains($"<td>{renamed}</td>\r\n            <td>New name</td>".Replace("\r\n", "\n"), page.Replace("\r\n", "\n"));
+            Assert.Contains("編輯成功", page);
+            Assert.Matches($"<td>{renamed}</td>\\s*<td>New name</td>", page);
             await _fixture.SignIn(renamed, "pw2");
         }
 

@@ -40,9 +40,12 @@ namespace backstage.Tests
 
         public static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        public async Task<(HttpClient, HttpResponseMessage)> Login(string username, string password)
+        /// <summary>
+        /// Signs in through the login form, in a new client unless one is given.
+        /// </summary>
+        public async Task<(HttpClient, HttpResponseMessage)> Login(string username, string password, HttpClient client = null)
         {
-            HttpClient client = App.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+            client ??= App.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
             string page = await client.GetStringAsync("/User/Login");
             string token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
             var response = await Post(client, "/User/Login", ("__RequestVerificationToken", token), ("username", username), ("pwd", password));
@@ -85,10 +88,10 @@ namespace backstage.Tests
 
         public static int Id(string page, string pattern) => int.Parse(Regex.Match(page, pattern).Groups[1].Value);
 
-        public async Task<(int uid, string username)> CreateUser(HttpClient admin, string password = "pw1")
+        public async Task<(int uid, string username)> CreateUser(HttpClient admin)
         {
             string username = Unique("user");
-            await Post(admin, "/User/CreateUser", ("username", username), ("name", username), ("password", password));
+            await Post(admin, "/User/CreateUser", ("username", username), ("name", username), ("password", "pw1"));
             return (Id(await Page(admin, "/User/ListUsers"), $"GetUser/(\\d+)\">\\d+</a></td>\\s*<td>{username}</td>"), username);
         }
 

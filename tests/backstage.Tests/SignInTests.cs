@@ -73,10 +73,8 @@ namespace backstage.Tests
             Assert.Equal("/User/Logout", response.Headers.Location.OriginalString);
             await client.GetAsync("/User/Logout");
 
-            string page = await Page(client, "/User/Login");
-            string token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-            page = await Text(await Post(client, "/User/Login", ("__RequestVerificationToken", token), ("username", ""), ("pwd", "x")));
-            Assert.Contains("Username can't be empty.", page);
+            (_, response) = await _fixture.Login("", "x", client);
+            Assert.Contains("Username can't be empty.", await Text(response));
         }
 
         [Fact]

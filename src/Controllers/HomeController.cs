@@ -106,7 +106,8 @@ namespace backstage.Controllers
             CookieRequestCultureProvider.MakeCookieValue(new RequestCulture(lang)),
             new CookieOptions { Expires = DateTimeOffset.UtcNow.AddYears(1) }
         );
-            return Redirect("~" + returnUrl);
+            var target = "~" + returnUrl;
+            return Url.IsLocalUrl(target) ? Redirect(target) : RedirectToAction("Index");
         }
 
         public IActionResult Error()

@@ -71,6 +71,8 @@ namespace backstage.Tests
             HttpClient client = await _fixture.SignIn();
             var response = await client.GetAsync("/Home/ChangeLanguage?lang=en-US&returnUrl=/User/Logout");
             Assert.Equal("/User/Logout", response.Headers.Location.OriginalString);
+            response = await client.GetAsync("/Home/ChangeLanguage?lang=en-US&returnUrl=//example.com/");
+            Assert.Equal("/", response.Headers.Location.OriginalString);
             await client.GetAsync("/User/Logout");
 
             (_, response) = await _fixture.Login("", "x", client);

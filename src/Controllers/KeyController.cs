@@ -124,8 +124,8 @@ namespace backstage.Controllers
                     if (Response.r == 0)
                     {
 
-                        var wwwRootPath = _webHostEnvironment.WebRootPath;
-                        var imagesFolder = Path.Combine(wwwRootPath, "images");
+                        // Key parts are kept outside the web root and handed out once by KeyImage.
+                        var imagesFolder = Path.Combine(_webHostEnvironment.ContentRootPath, "images");
 
 
                         Directory.CreateDirectory(imagesFolder);
@@ -152,7 +152,7 @@ namespace backstage.Controllers
                                 // Check if the image was saved successfully
                                 if (System.IO.File.Exists(imagePath))
                                 {
-                                    var downloadPath = Path.Combine("/images", fileName);
+                                    var downloadPath = Url.Action(nameof(KeyImage), new { fileName });
                                     downloadPaths.Add(downloadPath);
                                 }
                             }
@@ -228,6 +228,20 @@ namespace backstage.Controllers
                 return result;
             }
 
+        }
+
+        [Authorize(Policy = "AdminOnly")]
+        [HttpGet]
+        public IActionResult KeyImage(string fileName)
+        {
+            var imagePath = Path.Combine(_webHostEnvironment.ContentRootPath, "images", Path.GetFileName(fileName));
+            if (!System.IO.File.Exists(imagePath))
+            {
+                return NotFound();
+            }
+            var imageData = System.IO.File.ReadAllBytes(imagePath);
+            System.IO.File.Delete(imagePath);
+            return File(imageData, "image/png", Path.GetFileName(imagePath));
         }
 
         [Authorize(Policy = "AdminOnly")]

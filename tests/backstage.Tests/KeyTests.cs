@@ -1,7 +1,6 @@
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.Extensions.DependencyInjection;
-using System.IO;
+using Microsoft.AspNetCore.Mvc.Testing;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -37,12 +36,13 @@ namespace backstage.Tests
 
             string[] paths = result.GetProperty("data").EnumerateArray().Select(p => p.GetString()).ToArray();
             Assert.Equal(2, paths.Length);
-            string webRoot = _fixture.App.Services.GetRequiredService<IWebHostEnvironment>().WebRootPath;
+            var anonymous = _fixture.App.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
             foreach (string path in paths)
             {
-                byte[] image = File.ReadAllBytes(Path.Combine(webRoot, path.TrimStart('/')));
+                Assert.Equal(HttpStatusCode.Redirect, (await anonymous.GetAsync(path)).StatusCode);
+                byte[] image = await admin.GetByteArrayAsync(path);
                 Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, image.Take(4));
-                Assert.Equal(image, await admin.GetByteArrayAsync(path));
+                Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync(path)).StatusCode);
             }
             Assert.Contains($"value=\"{name}\"", await Page(admin, "/Key/ListKeys"));
         }

@@ -188,7 +188,7 @@ namespace backstage.Controllers
                     }
                     else
                     {
-                        RedirectToAction("List");
+                        return RedirectToAction("List");
                     }
 
                 }
@@ -427,7 +427,7 @@ namespace backstage.Controllers
                     }
                     else
                     {
-                        RedirectToAction("List");
+                        return RedirectToAction("List");
                     }
                 }
             }
@@ -487,6 +487,7 @@ namespace backstage.Controllers
                 if (fieldsResponse.r == 0)
                 {
                     var field = fieldsResponse.fields.Where(f => f.id == field_id).FirstOrDefault();
+                    if (field == null) return View();
                     foreach (var user in field.users)
                     {
                         user.masksText = "[" + String.Join(", ", user.masks) + "]";
@@ -621,7 +622,9 @@ namespace backstage.Controllers
                 !form.ContainsKey("allow_masks") ||
                 !form.ContainsKey("vault_id") ||
                 !form.ContainsKey("field_id") ||
-                !form.ContainsKey("merchant_id")
+                !form.ContainsKey("merchant_id") ||
+                !form["allow_masks"].ToString().Split(',').All(m => int.TryParse(m, out _)) ||
+                !new[] { "allow_decrypt", "allow_new", "allow_update", "allow_del", "default_mask_id" }.All(k => int.TryParse(form[k], out _))
                 )
             {
                 switch (this._currentLanguage)
@@ -906,7 +909,7 @@ namespace backstage.Controllers
 
             var res3 = await _callApi.CallAPI(url, postData, httpMethod);
 
-            if (!res3.IsSuccess)
+            if (res3.IsSuccess)
             {
                 var addUserResponse = JsonConvert.DeserializeObject<DepartmentsResponse>(res3.Data.ToString());
 
@@ -929,6 +932,12 @@ namespace backstage.Controllers
                     return result;
                 }
 
+            }
+            else
+            {
+                result.IsSuccess = false;
+                result.Message = res3.Message;
+                return result;
             }
 
 
@@ -1002,8 +1011,10 @@ namespace backstage.Controllers
                 {"data" , JsonConvert.SerializeObject (users2 )}
             };
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                result.IsSuccess = false;
+                result.Message = ex.Message + ex.InnerException?.Message;
                 return result;
             }
 
@@ -1151,6 +1162,7 @@ namespace backstage.Controllers
 
         #region 遮罩
 
+        [Authorize(Policy = "AdminOnly")]
         [HttpGet]
         public async Task<IActionResult> ListMasks(int Merchant_id, int vault_id, int field_id)
         {
@@ -1610,7 +1622,7 @@ namespace backstage.Controllers
 
                             //Token Vault 列
                             var row = $@"<tr class=""expense-color"">
-												<td><a asp-action=""Detail"" asp-route-Id=""{tokenVault.vault_id}""> {tokenVault.vault_id}</a></td>
+												<td><a href=""/TokenVault/Edit/{tokenVault.vault_id}?merchantid={merchantId}""> {tokenVault.vault_id}</a></td>
 												<td class=""tokenVaultRow"" data-merchantid=""{merchantId}""  data-vaultid=""{tokenVault.vault_id}"" >{HtmlText(tokenVault.name)}</td>
 												<td>{HtmlText(tokenVault.desc)}</td>
 												<td>{HtmlText(tokenVault.type)}</td>
@@ -1741,7 +1753,7 @@ namespace backstage.Controllers
                     }
                     else
                     {
-                        RedirectToAction("List");
+                        return RedirectToAction("List");
                     }
 
                 }

@@ -49,10 +49,16 @@ namespace backstage.Tests
             string users = $"/TokenVault/ListUsers?Merchant_id={merchant}&vault_id={vault}&field_id={field}";
             int mask = Id(await Page(admin, users), "<option value=\"(\\d+)\">\\d+_<tail></option>");
             var (uid, username) = await _fixture.CreateUser(admin);
+            (string, string)[] form = { ("merchant_id", merchant.ToString()), ("vault_id", vault.ToString()), ("field_id", field.ToString()),
+                ("id", uid.ToString()), ("allow_decrypt", "1"), ("allow_new", "0"), ("allow_update", "1"), ("allow_del", "0"),
+                ("allow_masks", ""), ("default_mask_id", mask.ToString()) };
 
-            var result = await PostResult(admin, "/TokenVault/AddUsers", ("merchant_id", merchant.ToString()), ("vault_id", vault.ToString()),
-                ("field_id", field.ToString()), ("id", uid.ToString()), ("allow_decrypt", "1"), ("allow_new", "0"), ("allow_update", "1"),
-                ("allow_del", "0"), ("allow_masks", mask.ToString()), ("default_mask_id", mask.ToString()));
+            var result = await PostResult(admin, "/TokenVault/AddUsers", form);
+            Assert.Equal("所有欄位必填", result.GetProperty("message").GetString());
+            Assert.Contains($"<option value=\"{uid}\">", await Page(admin, $"/TokenVault/Permission?merchant_id={merchant}&vault_id={vault}"));
+
+            form[8] = ("allow_masks", mask.ToString());
+            result = await PostResult(admin, "/TokenVault/AddUsers", form);
             Assert.Equal("加入Fields成功", result.GetProperty("message").GetString());
             string page = await admin.GetStringAsync(users);
             Assert.Contains($"<td>{uid} {username}</td>", page);

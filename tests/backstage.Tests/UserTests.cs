@@ -142,6 +142,8 @@ namespace backstage.Tests
             Assert.StartsWith("http://localhost/Home/AccessDenied", response.Headers.Location.OriginalString);
             response = await merchant.GetAsync(response.Headers.Location);
             Assert.Contains("您沒有訪問此頁面的權限。", await Follow(merchant, response));
+            response = await merchant.GetAsync("/TokenVault/ListMasks?Merchant_id=1&vault_id=1&field_id=1");
+            Assert.StartsWith("http://localhost/Home/AccessDenied", response.Headers.Location.OriginalString);
         }
 
         [Fact]

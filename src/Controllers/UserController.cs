@@ -304,7 +304,11 @@ namespace backstage.Controllers
                                 Response.user.uid = uid;
                                 return View(Response.user);
                             }
-                            
+                            currentRetry++;
+                            if (currentIndex < types.Length - 1)
+                            {
+                                parameters["type"] = types[currentIndex + 1];
+                            }
                         }
                         else
                         {
@@ -423,7 +427,7 @@ namespace backstage.Controllers
                         }
                         TempData["IsSuccess"] = false;
                         TempData["msg"] = msg;
-                        return this.RedirectToAction(returnUrl);
+                        return RedirectToLocal(returnUrl);
                     }
                 }
                 catch (Exception ex)
@@ -466,7 +470,7 @@ namespace backstage.Controllers
         {
             var url = _config["IP"] + "/admin/changepassword";
             string msg;
-            if (string.IsNullOrEmpty(user.password))
+            if (string.IsNullOrEmpty(user.password) || string.IsNullOrEmpty(user.newPassword))
             {
                 switch (_currentLanguage)
                 {
@@ -482,6 +486,7 @@ namespace backstage.Controllers
                 }
                 ModelState.AddModelError("Password", msg);
             }
+            if (!ModelState.IsValid) return View(user);
             var httpMethod = HttpMethod.Post;
             var token = User.FindFirstValue("token");
             var parameters = new Dictionary<string, string>();
@@ -582,6 +587,7 @@ namespace backstage.Controllers
                 }
                 ModelState.AddModelError("username", _localizer["username"] + msg);
             }
+            if (!ModelState.IsValid) return View(user);
             var httpMethod = HttpMethod.Post;
             var token = User.FindFirstValue("token");
             var parameters = new Dictionary<string, string>();
@@ -882,7 +888,7 @@ namespace backstage.Controllers
                 else
                 {
                     TempData["IsSuccess"] = false;
-                    TempData["msg"] = result.Message;
+                    TempData["msg"] = Response.m?.ToString();
                     return RedirectToAction("ListUsers");
                 }
             }
@@ -918,6 +924,7 @@ namespace backstage.Controllers
                 }
                 ModelState.AddModelError("name", msg);
             }
+            if (!ModelState.IsValid) return View(department);
             if (string.IsNullOrEmpty(department.phone))
             {
                 department.phone = "null";
@@ -976,7 +983,7 @@ namespace backstage.Controllers
             }
             var httpMethod = HttpMethod.Post;
             var token = User.FindFirstValue("token");
-            var merchant = new { name = department.name, contactName = "null", country = "Taiwan", postalCode = "123", phone = "null", email = "null", note = "1", merchant_type = 1 };
+            var merchant = new { name = department.name };
             var parameters = new Dictionary<string, string>();
             parameters.Add("token", token);
             parameters.Add("merchant", JsonConvert.SerializeObject(merchant));
@@ -1137,7 +1144,7 @@ namespace backstage.Controllers
                 url = _config["IP"] + "/admin/mod";
                 httpMethod = HttpMethod.Post;
                 existAdmin.enabled = isAdmin;
-                var userData2 = new { uid = existAdmin.uid, pem = "1", enabled = isAdmin };
+                var userData2 = new { uid = uid, pem = "1", enabled = isAdmin };
                 parameters = new Dictionary<string, string>();
                 parameters.Add("token", token);
                 parameters.Add("data", JsonConvert.SerializeObject(userData2));

@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
@@ -45,6 +47,14 @@ namespace backstage.Tests
             Assert.Contains("編輯成功", page);
             Assert.Matches($"<td>{renamed}</td>\\s*<td>New name</td>", page);
             await _fixture.SignIn(renamed, "pw2");
+
+            // A backend user without a username is looked up under each type once, not forever.
+            var backend = new HttpClient();
+            backend.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await admin.GetStringAsync("/Home/token"));
+            await backend.PostAsync(_fixture.StubUrl + "/user/mod", new FormUrlEncodedContent(new[] { KeyValuePair.Create("data", $"{{\"uid\":{uid},\"username\":\"\"}}") }));
+            var shown = admin.GetAsync($"/User/GetUser/{uid}");
+            Assert.Same(shown, await Task.WhenAny(shown, Task.Delay(10000)));
+            Assert.Equal(HttpStatusCode.OK, (await shown).StatusCode);
         }
 
         [Fact]
@@ -67,6 +77,10 @@ namespace backstage.Tests
             HttpClient user = await _fixture.SignIn(username, "pw1");
             Assert.Contains("Change password of " + username, await Page(user, $"/User/ChangePassword?username={username}&returnUrl=/Home/Index"));
 
+            var response = await Post(user, "/User/ChangePassword", ("password", "pw1"), ("newPassword", ""), ("returnUrl", "/Home/Index"));
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("不能為空", await Text(response));
+
             await Post(user, "/User/ChangePassword", ("password", "pw1"), ("newPassword", "pw9"), ("returnUrl", "/Home/Index"));
 
             var (_, refused) = await _fixture.Login(username, "pw1");
@@ -84,9 +98,7 @@ namespace backstage.Tests
             Assert.Contains($"<td>{username}</td>", page);
 
             var response = await Post(admin, "/User/CreateUser", ("username", Unique("new")), ("password", "p"));
-            page = await Text(response);
-            Assert.Contains("名稱不得空白", page);
-            Assert.Contains("name can't be empty", page);
+            Assert.Contains("名稱不得空白", await Text(response));
         }
 
         [Fact]
@@ -166,9 +178,7 @@ namespace backstage.Tests
         public async Task DepartmentWithoutNameIsRefused()
         {
             HttpClient admin = await _fixture.SignIn();
-            string page = await Text(await Post(admin, "/User/CreateDepartment", ("name", "")));
-            Assert.Contains("部門名稱不能為空", page);
-            Assert.Contains("name can't be empty", page);
+            Assert.Contains("部門名稱不能為空", await Text(await Post(admin, "/User/CreateDepartment", ("name", ""))));
         }
     }
 }

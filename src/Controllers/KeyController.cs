@@ -124,8 +124,7 @@ namespace backstage.Controllers
                     if (Response.r == 0)
                     {
 
-                        // Key parts are kept outside the web root and handed out once by KeyImage.
-                        var imagesFolder = Path.Combine(_webHostEnvironment.ContentRootPath, "images");
+                        var imagesFolder = ImagesFolder;
 
 
                         Directory.CreateDirectory(imagesFolder);
@@ -230,11 +229,14 @@ namespace backstage.Controllers
 
         }
 
+        // Key parts are kept outside the web root and handed out once by KeyImage.
+        private string ImagesFolder => Path.Combine(_webHostEnvironment.ContentRootPath, "images");
+
         [Authorize(Policy = "AdminOnly")]
         [HttpGet]
         public IActionResult KeyImage(string fileName)
         {
-            var imagePath = Path.Combine(_webHostEnvironment.ContentRootPath, "images", Path.GetFileName(fileName));
+            var imagePath = Path.Combine(ImagesFolder, Path.GetFileName(fileName));
             if (!System.IO.File.Exists(imagePath))
             {
                 return NotFound();

@@ -1,7 +1,5 @@
-using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
@@ -49,9 +47,7 @@ namespace backstage.Tests
             await _fixture.SignIn(renamed, "pw2");
 
             // A backend user without a username is looked up under each type once, not forever.
-            var backend = new HttpClient();
-            backend.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await admin.GetStringAsync("/Home/token"));
-            await backend.PostAsync(_fixture.StubUrl + "/user/mod", new FormUrlEncodedContent(new[] { KeyValuePair.Create("data", $"{{\"uid\":{uid},\"username\":\"\"}}") }));
+            await Post(new HttpClient(), _fixture.StubUrl + "/user/mod", ("token", await admin.GetStringAsync("/Home/token")), ("data", $"{{\"uid\":{uid},\"username\":\"\"}}"));
             var shown = admin.GetAsync($"/User/GetUser/{uid}");
             Assert.Same(shown, await Task.WhenAny(shown, Task.Delay(10000)));
             Assert.Equal(HttpStatusCode.OK, (await shown).StatusCode);

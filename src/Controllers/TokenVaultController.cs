@@ -204,7 +204,7 @@ namespace backstage.Controllers
             UserResponse UserResponse = new UserResponse();
 
             string[] array = new string[] { "all" };
-            b<string[]> data = new b<string[]>(array);
+            var data = new { types = array };
             postData = new Dictionary<string, string> {
                         {"token",token },
                         {"types",JsonConvert.SerializeObject(data)},
@@ -497,7 +497,7 @@ namespace backstage.Controllers
                     httpMethod = HttpMethod.Post;
 
                     string[] array = new string[] { "all" };
-                    b<string[]> data = new b<string[]>(array);
+                    var data = new { types = array };
                     postData = new Dictionary<string, string> {
                         {"token",token },
                         {"types",JsonConvert.SerializeObject(data)},
@@ -658,7 +658,7 @@ namespace backstage.Controllers
             url = _config["IP"] + "/user/list";
             httpMethod = HttpMethod.Post;
             string[] array = new string[] { "all" };
-            b<string[]> data = new b<string[]>(array);
+            var data = new { types = array };
             var postData = new Dictionary<string, string> {
                         {"token",token },
                         {"types",JsonConvert.SerializeObject(data)},
@@ -894,10 +894,10 @@ namespace backstage.Controllers
             url = _config["IP"] + "/merchant/adduser";
             httpMethod = HttpMethod.Post;
 
-            c<string, string>[] users =
+            var users = new[]
             {
              
-              new c<string, string>(user_id.ToString(), merchant_id.ToString())
+              new { uid = user_id.ToString(), merchant_id = merchant_id.ToString() }
 
             };
 
@@ -996,9 +996,9 @@ namespace backstage.Controllers
                 var intArray3 = Array.ConvertAll(integerArray.Split(','), int.Parse);
 
 
-                e<string, int, int, int, int, int, int, int[], int>[] users2 =
+                var users2 = new[]
                     {
-              new e<string, int, int, int, int, int, int, int[], int>("ADD", user_id, field_id, Convert.ToInt32(form["allow_decrypt"].ToString()), Convert.ToInt32(form["allow_new"].ToString()), Convert.ToInt32(form["allow_update"].ToString()), Convert.ToInt32(form["allow_del"].ToString()), intArray3, Convert.ToInt32(form["default_mask_id"]))
+              new { action = "ADD", user_id, field_id, allow_decrypt = Convert.ToInt32(form["allow_decrypt"].ToString()), allow_new = Convert.ToInt32(form["allow_new"].ToString()), allow_update = Convert.ToInt32(form["allow_update"].ToString()), allow_del = Convert.ToInt32(form["allow_del"].ToString()), masks = intArray3, default_mask_id = Convert.ToInt32(form["default_mask_id"]) }
 
                     };
 
@@ -1104,10 +1104,10 @@ namespace backstage.Controllers
             var url = _config["IP"] + "/v2/vault";
             var httpMethod = HttpMethod.Post;
 
-            g<string, int, int>[] users =
+            var users = new[]
             {
 
-              new g<string, int, int>("DEL", user_id, field_id)
+              new { action = "DEL", user_id, field_id }
 
             };
 
@@ -1262,10 +1262,10 @@ namespace backstage.Controllers
                 var httpMethod = HttpMethod.Post;
                 var token = User.FindFirstValue("token");
 
-                h<string, string, string, string, bool>[] users =
+                var users = new[]
                 {
 
-              new h<string, string, string, string, bool>("ADD", FieldForCreate.name,FieldForCreate.name,FieldForCreate.format_exp,true)
+              new { action = "ADD", name = FieldForCreate.name, desc = FieldForCreate.name, format_exp = FieldForCreate.format_exp, enabled = true }
 
             };
 
@@ -1400,10 +1400,10 @@ namespace backstage.Controllers
                     type = "MOD";
                 }
 
-                j<string, int, string, int, string, int?>[] users =
+                var users = new[]
                 {
              
-              new j<string, int, string, int, string, int?>(type, Convert.ToInt32(form["field_id"]), form["name"].ToString(), Convert.ToInt32(form["type"]), System.Text.Json.JsonSerializer.Serialize( new i<int,int,int>(mask,size_init,size_end) ), mask_id)
+              new { action = type, field_id = Convert.ToInt32(form["field_id"]), name = form["name"].ToString(), type = Convert.ToInt32(form["type"]), setting = System.Text.Json.JsonSerializer.Serialize(new { mask, size_init, size_end }), id = mask_id }
             };
                 var postData = new Dictionary<string, string> { {
                         "Merchant_id",form["merchant_id"]
@@ -1501,9 +1501,9 @@ namespace backstage.Controllers
             var httpMethod = HttpMethod.Post;
             string msg;
 
-            k<string, int>[] users =
+            var users = new[]
             {
-              new k<string, int>("DEL", mask_id)
+              new { action = "DEL", id = mask_id }
             };
 
             var postData = new Dictionary<string, string> { {

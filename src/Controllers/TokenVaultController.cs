@@ -987,18 +987,12 @@ namespace backstage.Controllers
             httpMethod = HttpMethod.Post;
             try
             {
-                int[] intArray = form["allow_masks"].ToString().Split(',').Select(int.Parse).ToArray();
-
                 // Convert the string array to an integer array
+                var allowMasks = Array.ConvertAll(form["allow_masks"].ToString().Split(','), int.Parse);
 
-                var integerArray = form["allow_masks"].ToString();
-
-                var intArray3 = Array.ConvertAll(integerArray.Split(','), int.Parse);
-
-
-                var users2 = new[]
+                var fieldUsers = new[]
                     {
-              new { action = "ADD", user_id, field_id, allow_decrypt = Convert.ToInt32(form["allow_decrypt"].ToString()), allow_new = Convert.ToInt32(form["allow_new"].ToString()), allow_update = Convert.ToInt32(form["allow_update"].ToString()), allow_del = Convert.ToInt32(form["allow_del"].ToString()), masks = intArray3, default_mask_id = Convert.ToInt32(form["default_mask_id"]) }
+              new { action = "ADD", user_id, field_id, allow_decrypt = Convert.ToInt32(form["allow_decrypt"].ToString()), allow_new = Convert.ToInt32(form["allow_new"].ToString()), allow_update = Convert.ToInt32(form["allow_update"].ToString()), allow_del = Convert.ToInt32(form["allow_del"].ToString()), masks = allowMasks, default_mask_id = Convert.ToInt32(form["default_mask_id"]) }
 
                     };
 
@@ -1008,7 +1002,7 @@ namespace backstage.Controllers
                 } ,
                 { "info","USERS"},
                 { "Merchant_id",merchant_id.ToString() },
-                {"data" , JsonConvert.SerializeObject (users2 )}
+                {"data" , JsonConvert.SerializeObject (fieldUsers )}
             };
             }
             catch (Exception ex)
@@ -1262,7 +1256,7 @@ namespace backstage.Controllers
                 var httpMethod = HttpMethod.Post;
                 var token = User.FindFirstValue("token");
 
-                var users = new[]
+                var fields = new[]
                 {
 
               new { action = "ADD", name = FieldForCreate.name, desc = FieldForCreate.name, format_exp = FieldForCreate.format_exp, enabled = true }
@@ -1274,7 +1268,7 @@ namespace backstage.Controllers
                 },
                 { "info","FIELDS"},
                 { "id",FieldForCreate.vault_id.ToString() },
-                {"data" , JsonConvert.SerializeObject (users )}
+                {"data" , JsonConvert.SerializeObject (fields )}
 
 
 
@@ -1364,7 +1358,7 @@ namespace backstage.Controllers
             // 檢查是否包含 "mask_id" 和其值是否為整數
             int? mask_id = form.ContainsKey("mask_id") && int.TryParse(form["mask_id"], out int maskIdValue)
                 ? maskIdValue
-                : (int?)null;
+                : null;
 
             try
             {
@@ -1400,7 +1394,7 @@ namespace backstage.Controllers
                     type = "MOD";
                 }
 
-                var users = new[]
+                var masks = new[]
                 {
              
               new { action = type, field_id = Convert.ToInt32(form["field_id"]), name = form["name"].ToString(), type = Convert.ToInt32(form["type"]), setting = System.Text.Json.JsonSerializer.Serialize(new { mask, size_init, size_end }), id = mask_id }
@@ -1410,7 +1404,7 @@ namespace backstage.Controllers
                 },
                 { "info","MASKS"},
                 { "id",form["vault_id"] },
-                {"data" , JsonConvert.SerializeObject (users )},
+                {"data" , JsonConvert.SerializeObject (masks )},
             };
 
                 var res = await _callApi.CallAPI(url, postData, httpMethod);
@@ -1501,7 +1495,7 @@ namespace backstage.Controllers
             var httpMethod = HttpMethod.Post;
             string msg;
 
-            var users = new[]
+            var masks = new[]
             {
               new { action = "DEL", id = mask_id }
             };
@@ -1511,7 +1505,7 @@ namespace backstage.Controllers
                 },
                 { "Merchant_id",merchant_id.ToString() },
                 { "info","MASKS"},
-                { "data" , JsonConvert.SerializeObject (users )},
+                { "data" , JsonConvert.SerializeObject (masks )},
             };
 
             var res = await _callApi.CallAPI(url, postData, httpMethod);
@@ -1602,9 +1596,9 @@ namespace backstage.Controllers
                         // 按vault_id升序排序
                         var sortedList = tokenVaultResponse.info.OrderBy(a => a.vault_id);
 
-                        string btnStatus, isEnabled, tab_Permission, tab_Fields;
+                        string btnStatus, rows, tab_Permission, tab_Fields;
                         btnStatus = (this._currentLanguage == "en") ? "Disable" : (this._currentLanguage == "zh") ? "停用" : "停用";
-                        isEnabled = "";
+                        rows = "";
                         (tab_Permission, tab_Fields) = (this._currentLanguage == "en") ? ("Permission", "Fields") : (this._currentLanguage == "zh") ? ("權限", "欄位") : ("權限", "欄位");
 
 
@@ -1638,11 +1632,11 @@ namespace backstage.Controllers
 												</tr>";
 
 
-                            isEnabled = isEnabled + row;
+                            rows = rows + row;
 
                            
                         }
-                        return Content(isEnabled);
+                        return Content(rows);
                     }
                     else
                     {

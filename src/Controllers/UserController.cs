@@ -189,7 +189,7 @@ namespace backstage.Controllers
                     else
                     {
                         logger.Debug(result.Message);
-                        return (IActionResult)BadRequest(result.Message);
+                        return BadRequest(result.Message);
                     }
 
                 }

@@ -124,10 +124,7 @@ namespace backstage.Controllers
                     if (Response.r == 0)
                     {
 
-                        var imagesFolder = ImagesFolder;
-
-
-                        Directory.CreateDirectory(imagesFolder);
+                        Directory.CreateDirectory(ImagesFolder);
 
                         var downloadPaths = new List<string>();
                         var nameBytes = new byte[16];
@@ -137,7 +134,7 @@ namespace backstage.Controllers
                         {
                             var key = Response.img[i];
                             var fileName = $"key_part{i + 1}_{batchId}.png";
-                            var imagePath = Path.Combine(imagesFolder, fileName);
+                            var imagePath = Path.Combine(ImagesFolder, fileName);
 
                             // Download the image from URL
                             using (var client = new HttpClient())

@@ -1,5 +1,5 @@
-// Stand-in for the Token Vault backend that backstage calls (shared/JOBS.md, last section): a small
-// in-memory server, not the real backend. Every answer is HTTP 200 with JSON whose r is 0 on success.
+// Stand-in for the Token Vault backend that backstage calls: a small in-memory server, not the real
+// backend. Every answer is HTTP 200 with JSON whose r is 0 on success.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using QRCoder;

@@ -8,7 +8,7 @@ using static backstage.Tests.BackstageFixture;
 namespace backstage.Tests
 {
     /// <summary>
-    /// Jobs 20–22: fields of a vault, the users of a field and its masks.
+    /// Fields of a vault, the users of a field and its masks.
     /// </summary>
     [Collection("backstage")]
     public class FieldTests

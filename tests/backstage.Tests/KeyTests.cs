@@ -10,7 +10,7 @@ using static backstage.Tests.BackstageFixture;
 namespace backstage.Tests
 {
     /// <summary>
-    /// Job 23: encryption keys.
+    /// Encryption keys.
     /// </summary>
     [Collection("backstage")]
     public class KeyTests

@@ -12,7 +12,7 @@ using static backstage.Tests.BackstageFixture;
 namespace backstage.Tests
 {
     /// <summary>
-    /// Jobs 1–6 and 24: sign-in, sign-out, dashboard, language, token, error page, query strings.
+    /// Sign-in, sign-out, dashboard, language, token, error page, query strings.
     /// </summary>
     [Collection("backstage")]
     public class SignInTests

@@ -6,7 +6,7 @@ using static backstage.Tests.BackstageFixture;
 namespace backstage.Tests
 {
     /// <summary>
-    /// Jobs 16–19: token vaults and their permissions.
+    /// Token vaults and their permissions.
     /// </summary>
     [Collection("backstage")]
     public class TokenVaultTests

@@ -8,7 +8,7 @@ using static backstage.Tests.BackstageFixture;
 namespace backstage.Tests
 {
     /// <summary>
-    /// Jobs 7–15: users, admin rights, passwords and departments.
+    /// Users, admin rights, passwords and departments.
     /// </summary>
     [Collection("backstage")]
     public class UserTests

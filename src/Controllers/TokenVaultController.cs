@@ -1576,7 +1576,6 @@ namespace backstage.Controllers
         {
 
 
-            string msg;
             var token = User.FindFirstValue("token");
 
             var url = _config["IP"] + "/v2/vault/get";
